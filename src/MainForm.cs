@@ -150,22 +150,21 @@ internal sealed class MainForm : Form
             sourceImage = image;
             atlas.Image = sourceImage;
             // With no .sub region loaded, the whole texture is used as the preview.
-            if (sourceRect.Width <= 0 || sourceRect.Height <= 0)
-                sourceRect = new Rectangle(0, 0, image.Width, image.Height);
-            if (sourceRect.Left < 0 || sourceRect.Top < 0 || sourceRect.Right > image.Width || sourceRect.Bottom > image.Height)
-                throw new InvalidDataException($"The SUB region {sourceRect} exceeds the {image.Width}×{image.Height} texture bounds.");
+            var region = sourceRect.Width <= 0 || sourceRect.Height <= 0 ? new Rectangle(0, 0, image.Width, image.Height) : sourceRect;
+            if (region.Left < 0 || region.Top < 0 || region.Right > image.Width || region.Bottom > image.Height)
+                throw new InvalidDataException($"The SUB region {region} exceeds the {image.Width}×{image.Height} texture bounds.");
 
             // Clone throws if the rectangle leaves the bitmap, so bounds are checked first to give
             // a readable message.
-            var crop = image.Clone(sourceRect, PixelFormat.Format32bppPArgb);
+            var crop = image.Clone(region, PixelFormat.Format32bppPArgb);
             // The previous crop is disposed only after the PictureBox holds the new one, so it
             // never paints a disposed image.
             var previous = preview.Image;
             preview.Image = crop;
             previous?.Dispose();
             atlas.Invalidate();
-            details.Text = $"{Path.GetFileName(subPath ?? path)}\nPreview: {sourceRect.Width} × {sourceRect.Height}px  |  Atlas: {image.Width} × {image.Height}px";
-            status.Text = $"Texture: {path}    Region: left {sourceRect.Left}, top {sourceRect.Top}, right {sourceRect.Right}, bottom {sourceRect.Bottom}";
+            details.Text = $"{Path.GetFileName(subPath ?? path)}\nPreview: {region.Width} × {region.Height}px  |  Atlas: {image.Width} × {image.Height}px";
+            status.Text = $"Texture: {path}    Region: left {region.Left}, top {region.Top}, right {region.Right}, bottom {region.Bottom}";
         }
         catch (Exception ex)
         {

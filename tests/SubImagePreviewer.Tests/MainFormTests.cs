@@ -46,6 +46,16 @@ public class MainFormTests : IDisposable
         AssertGradient(Preview(form).Image, 8, 4, 32, 24);
     }
 
+    [Fact]
+    public void TexturesWithoutSub_AreEachPreviewedWhole()
+    {
+        using var form = Start(null);
+        Drop(form, files.Write("small.tga", TestFiles.Gradient(16, 16)));
+        AssertGradient(Preview(form).Image, 0, 0, 16, 16);
+        Drop(form, files.Write("large.tga", TestFiles.Gradient(64, 32)));
+        AssertGradient(Preview(form).Image, 0, 0, 64, 32);
+    }
+
     private static MainForm Start(string? path)
     {
         var form = new MainForm(path);
