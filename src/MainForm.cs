@@ -9,8 +9,8 @@ namespace SubImagePreviewer;
 
 internal sealed class MainForm : Form
 {
-    private readonly PictureBox atlas = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(29, 32, 38) };
-    private readonly PictureBox preview = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent };
+    private readonly ScaledPictureBox atlas = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.FromArgb(29, 32, 38) };
+    private readonly ScaledPictureBox preview = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, BackColor = Color.Transparent };
     private readonly ToolStripStatusLabel status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly Label details = new() { Dock = DockStyle.Bottom, Height = 54, Padding = new Padding(8), ForeColor = Color.Gainsboro };
     private readonly Panel previewBackground = new() { Dock = DockStyle.Fill };
@@ -68,8 +68,9 @@ internal sealed class MainForm : Form
         openImage.Click += (_, _) => ChooseImage();
         export.Click += (_, _) => ExportPreview();
         nearest.CheckedChanged += (_, _) => { atlas.Invalidate(); preview.Invalidate(); };
+        atlas.PaintingImage += ApplyInterpolation;
         atlas.Paint += DrawAtlasOverlay;
-        preview.Paint += ApplyInterpolation;
+        preview.PaintingImage += ApplyInterpolation;
         atlas.Resize += (_, _) => atlas.Invalidate();
         DragEnter += OnDragEnter;
         DragDrop += OnDragDrop;
@@ -207,9 +208,8 @@ internal sealed class MainForm : Form
 
     private void DrawAtlasOverlay(object? sender, PaintEventArgs e)
     {
-        // The same interpolation rule as the preview applies, and the highlight is drawn on top of
-        // the scaled image.
-        ApplyInterpolation(sender, e);
+        // Paint comes after the image is drawn, so the highlight is drawn on top of the scaled
+        // image.
         if (sourceImage is null || sourceRect.Width <= 0) return;
         // This matches Zoom layout: a 1024×512 atlas in an 800×600 box gives scale 0.78125, drawn
         // 800×400 with offsetY 100.
@@ -280,5 +280,20 @@ internal sealed class MainForm : Form
     {
         status.Text = ex.Message;
         MessageBox.Show(this, ex.Message, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
+    }
+
+    /// <summary>
+    /// PictureBox draws its Image before it raises Paint, so PaintingImage is raised first for the
+    /// interpolation rule to reach the image itself.
+    /// </summary>
+    private sealed class ScaledPictureBox : PictureBox
+    {
+        public event PaintEventHandler? PaintingImage;
+
+        protected override void OnPaint(PaintEventArgs pe)
+        {
+            PaintingImage?.Invoke(this, pe);
+            base.OnPaint(pe);
+        }
     }
 }

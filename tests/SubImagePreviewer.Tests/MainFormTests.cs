@@ -56,6 +56,17 @@ public class MainFormTests : IDisposable
         AssertGradient(Preview(form).Image, 0, 0, 64, 32);
     }
 
+    [Fact]
+    public void SharpPixels_SwitchesPreviewBetweenNearestAndBicubic()
+    {
+        using var form = Start(files.Write("atlas.tga", TestFiles.Gradient(64, 32)));
+        var preview = Preview(form);
+        var texels = new HashSet<int>(Enumerable.Range(0, 64 * 32).Select(i => TestFiles.Texel(i % 64, i / 64).ToArgb()));
+        Assert.True(Rendered(preview).All(texels.Contains));
+        All(form).OfType<CheckBox>().Single().Checked = false;
+        Assert.False(Rendered(preview).All(texels.Contains));
+    }
+
     private static MainForm Start(string? path)
     {
         var form = new MainForm(path);
