@@ -74,7 +74,7 @@ public class TextureDecoderTests : IDisposable
             bytes = bytes.ToArray();
             if (at > 0)
                 bytes[at] = value;
-            Assert.Throws<T>(() => TextureDecoder.Load(files.Write(name, bytes)));
+            Assert.Throws<T>(() => Load(name, bytes));
         }
 
         Rejects<NotSupportedException>("a.png", TestFiles.Gradient(2, 2));
