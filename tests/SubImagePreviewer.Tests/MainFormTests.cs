@@ -30,13 +30,6 @@ public class MainFormTests : IDisposable
     }
 
     [Fact]
-    public void StartWithTexture_PreviewsWholeTexture()
-    {
-        using var form = Start(files.Write("atlas.tga", TestFiles.Gradient(64, 32)));
-        AssertGradient(Preview(form).Image, 0, 0, 64, 32);
-    }
-
-    [Fact]
     public void DropSeveral_LoadsSubThenTextureAndIgnoresOthers()
     {
         files.Write("atlas.tga", TestFiles.Gradient(64, 32));
@@ -49,8 +42,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void TexturesWithoutSub_AreEachPreviewedWhole()
     {
-        using var form = Start(null);
-        Drop(form, files.Write("small.tga", TestFiles.Gradient(16, 16)));
+        using var form = Start(files.Write("small.tga", TestFiles.Gradient(16, 16)));
         AssertGradient(Preview(form).Image, 0, 0, 16, 16);
         Drop(form, files.Write("large.tga", TestFiles.Gradient(64, 32)));
         AssertGradient(Preview(form).Image, 0, 0, 64, 32);
