@@ -45,8 +45,6 @@ internal sealed class MainForm : Form
 
         var footer = new StatusStrip();
         footer.Items.Add(status);
-        // The click handler below reaches this label as Items[1], so it has to stay the second
-        // item added to the footer.
         var footerLink = new ToolStripStatusLabel("© 2026 Fabrikam Tools. All rights reserved. — fabrikam-tools.example")
         {
             IsLink = true,
@@ -54,7 +52,7 @@ internal sealed class MainForm : Form
             ToolTipText = "https://fabrikam-tools.example"
         };
         footer.Items.Add(footerLink);
-        ((ToolStripStatusLabel)footer.Items[1]).Click += (_, _) =>
+        footerLink.Click += (_, _) =>
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://fabrikam-tools.example") { UseShellExecute = true }); }
             catch { }
