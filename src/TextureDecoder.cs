@@ -23,7 +23,7 @@ internal static class TextureDecoder
     {
         byte idLength = r.ReadByte();
         byte colorMap = r.ReadByte();
-        byte image = r.ReadByte();
+        byte imageType = r.ReadByte();
         r.ReadBytes(5);
         r.ReadUInt16();
         r.ReadUInt16();
@@ -31,7 +31,7 @@ internal static class TextureDecoder
         ushort height = r.ReadUInt16();
         byte depth = r.ReadByte();
         byte descriptor = r.ReadByte();
-        if (colorMap != 0 || (image != 2 && image != 10) || depth != 24 && depth != 32)
+        if (colorMap != 0 || (imageType != 2 && imageType != 10) || depth != 24 && depth != 32)
         {
             throw new NotSupportedException("Supported TGA format: 24/32-bit true-color, uncompressed or RLE.");
         }
@@ -52,7 +52,7 @@ internal static class TextureDecoder
         int index = 0;
         while (index < total)
         {
-            if (image == 2)
+            if (imageType == 2)
             {
                 ReadPixel(index++ * 4);
                 continue;
@@ -257,8 +257,8 @@ internal static class TextureDecoder
     {
         // Expands 5:6:5 channels to 0..255 by scaling, so 31 maps to 255 and 0 to 0, e.g. 0xF800
         // gives pure red (255, 0, 0).
-        Color C(ushort c) => Color.FromArgb(255, (c >> 11 & 31) * 255 / 31, (c >> 5 & 63) * 255 / 63, (c & 31) * 255 / 31);
-        Color a = C(c0), b = C(c1);
+        Color FromRgb565(ushort c) => Color.FromArgb(255, (c >> 11 & 31) * 255 / 31, (c >> 5 & 63) * 255 / 63, (c & 31) * 255 / 31);
+        Color a = FromRgb565(c0), b = FromRgb565(c1);
         Color[] colors = new Color[4];
         colors[0] = a;
         colors[1] = b;
